@@ -168,11 +168,11 @@ namespace CMD_OTA_TOOLS // 注意命名空间
                 }
 
                 // Resends the enter-OTA command once per second until the 0x0105 acknowledgement
-                // sets OtaRunning.
+                // sets OtaAcked; an update that already ended is not started again.
                 while (true)
                 {
                     Task.Delay(1000).Wait();
-                    if (!vb7014.OtaRunning)
+                    if (!vb7014.OtaAcked)
                     {
                         vb7014.EnterOtaMode();
                     }
@@ -190,12 +190,15 @@ namespace CMD_OTA_TOOLS // 注意命名空间
                     // length; for example 51200 of 204800 bytes gives 25.
                     progress = vb7014.ota_read_lenght * 100 / ota_lenght;
                     progress_new = vb7014.ota_read_lenght;
-                    // The counter is never reset while progress moves, so it counts all one-second
-                    // polls that saw no new request; after 15 of them the update is reported as
-                    // failed.
+                    // Counts the one-second polls in a row that saw no new request; after 15 of
+                    // them the update is reported as failed.
                     if (progress_new == progress_old)
                     {
                         progress_timeout++;
+                    }
+                    else
+                    {
+                        progress_timeout = 0;
                     }
                     if (progress_timeout >= 15)
                     {
@@ -222,11 +225,11 @@ namespace CMD_OTA_TOOLS // 注意命名空间
                     progress_old = progress_new;
                 }
 
-                // The outer loop never ends; after closing the port it waits again for start_ota,
-                // which only RunOTAFromCommandLine sets.
+                // A command-line run ends once the result is reported and the port is closed.
                 progress_timeout = 0;
                 start_ota = false;
                 uart.CloseSerial();
+                break;
             }
 
 

@@ -486,9 +486,8 @@ namespace VB_FIFO
             try
             {
                 extension = Path.GetExtension(filePath);
-                // FileMode.Open opens read-write by default, so a read-only file or one locked by
-                // another process fails here and gives null.
-                FileStream fs = new FileStream(filePath, FileMode.Open);
+                // Hashing needs only read access, so a read-only file can be hashed too.
+                FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 MD5CryptoServiceProvider my = new MD5CryptoServiceProvider(); //实例MD5CryptoServiceProvider类 
                 byte[] result = my.ComputeHash(fs); //定义一个byte类型的变量result，并调用ComputeHash方法将FileStream对象转成哈希算法对应的Byte数组
                 fs.Close();

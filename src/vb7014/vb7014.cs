@@ -11,19 +11,6 @@ namespace vb7014
 {
 
     /// <summary>
-    /// States of the receive parser; the task advances one state per step as enough bytes arrive in
-    /// the ring buffer, and always returns to UartNoFindHeader after a frame is handled or
-    /// rejected.
-    /// </summary>
-    public enum AtUartState
-    {
-        UartNoFindHeader = 0,    /* 解析AT串口数据：未找到串口头 */
-        UartFindHeader,          /* 解析AT串口数据：找到串口头   */
-        UartFindLen,             /* 解析AT串口数据：找到数据长度 */
-        UartFindCmd,             /* 解析AT串口数据：解析命令     */
-    };
-
-    /// <summary>
     /// Driver for the module's framed serial protocol: 0x55 0xAA, 2-byte big-endian length, 2-byte
     /// big-endian command, data, then a 1-byte additive checksum over everything before it.
     /// </summary>
@@ -34,6 +21,7 @@ namespace vb7014
         // OTA状态参数
         public bool OtaRunning { get; set; } // OTA运行中标志
         public bool otaSuccess { get; set; } // OTA成功标志
+        public bool OtaAcked { get; set; } // OTA模式已确认
         private ushort _dataLength = 0;
         private ushort _atCmd = 0;
         public AtUartState _atFlag = AtUartState.UartNoFindHeader;
@@ -508,6 +496,7 @@ namespace vb7014
                 // length and CRC first.
                 case 0x0105:
                     OtaRunning = true;
+                    OtaAcked = true;
                     otaSuccess = false;
                     Console.WriteLine("OTA模式确认，开始升级");
                     SendVb7014CrcLength();
