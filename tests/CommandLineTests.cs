@@ -34,13 +34,13 @@ public class CommandLineTests
     // Header "MANUFACTURER CLASS PRODUCT VERSION MD5 LENGTH CRC CHIP ", then the payload.
     private static string PackagedFile(bool rightCrc)
     {
-        string payloadPath = Path.GetTempFileName();
-        File.WriteAllBytes(payloadPath, Payload);
+        string path = Path.GetTempFileName();
+        File.WriteAllBytes(path, Payload);
         var fifo = new Vb6824Fifo(true);
-        int crc = Vb6824Fifo.CalculateCrc16Ccitt(payloadPath) ^ (rightCrc ? 0 : 1);
-        string header = $"ACME speaker box 1.2.3 {fifo.GetFileMD5(payloadPath)} {Payload.Length:X8} {crc:X4} VB7014 ";
-        File.WriteAllBytes(payloadPath, Encoding.ASCII.GetBytes(header).Concat(Payload).ToArray());
-        return payloadPath;
+        int crc = Vb6824Fifo.CalculateCrc16Ccitt(path) ^ (rightCrc ? 0 : 1);
+        string header = $"ACME speaker box 1.2.3 {fifo.GetFileMD5(path)} {Payload.Length:X8} {crc:X4} VB7014 ";
+        File.WriteAllBytes(path, Encoding.ASCII.GetBytes(header).Concat(Payload).ToArray());
+        return path;
     }
 
     [Fact]

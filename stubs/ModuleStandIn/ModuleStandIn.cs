@@ -100,7 +100,7 @@ namespace modulestandin
                     sum += frame[i];
                 if (sum != frame[6 + len])
                 {
-                    Console.WriteLine($"checksum error, frame dropped");
+                    Console.WriteLine("checksum error, frame dropped");
                     _rx.RemoveRange(0, 2);
                     continue;
                 }
