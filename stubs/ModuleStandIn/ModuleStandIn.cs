@@ -95,19 +95,16 @@ namespace modulestandin
                 if (_rx.Count < 6 + len + 1)
                     return;
                 byte[] frame = _rx.GetRange(0, 6 + len + 1).ToArray();
-                byte sum = 0;
-                for (int i = 0; i < 6 + len; i++)
-                    sum += frame[i];
-                if (sum != frame[6 + len])
+                ushort cmd = (ushort)((frame[4] << 8) | frame[5]);
+                byte[] data = new byte[len];
+                Array.Copy(frame, 6, data, 0, len);
+                if (Frame(cmd, data)[^1] != frame[^1])
                 {
                     Console.WriteLine("checksum error, frame dropped");
                     _rx.RemoveRange(0, 2);
                     continue;
                 }
                 _rx.RemoveRange(0, frame.Length);
-                ushort cmd = (ushort)((frame[4] << 8) | frame[5]);
-                byte[] data = new byte[len];
-                Array.Copy(frame, 6, data, 0, len);
                 Commands.Enqueue((cmd, data));
                 Handle(cmd, data);
             }
