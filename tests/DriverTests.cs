@@ -72,10 +72,15 @@ public class DriverTests
     }
 
     [Fact]
-    public void ParserSkipsBytesBeforeTheHeaderAndDropsAFrameWithAWrongChecksum()
+    public void ParserSkipsBytesBeforeTheHeaderAndDropsFramesTooLongOrWithAWrongChecksum()
     {
         var ringBuff = new RingBuff(2048);
         var vb = new VB7014(new SerialUtils(ringBuff), ringBuff, new Vb6824Fifo(true));
+        // A length of 2042 with its header and checksum does not fit the 2048-byte frame buffer.
+        ringBuff.PushData(new byte[] { 0x55, 0xAA, 0x07, 0xFA, 0x01, 0x07 }, 6);
+        WaitFor(() => ringBuff.GetSize() == 0);
+        ringBuff.PushData(new byte[2043], 2043);
+        WaitFor(() => ringBuff.GetSize() == 0);
         byte[] badResult = ModuleStandIn.Frame(0x011B, new byte[] { 0 });
         badResult[^1]++;
         byte[] bytes = new byte[] { 0x01, 0x55, 0x02 }

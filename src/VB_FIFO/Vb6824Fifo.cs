@@ -306,8 +306,9 @@ namespace VB_FIFO
             }
             int lenghtLength = GetByteLength(lenght);
             Array.Copy(lenght, packHead.lenght, lenght.Length);
-            // A length field is used only with exactly 8 digits. Otherwise lenghtBytes keeps its
-            // earlier value, yet lenghtLength is still added to later start offsets.
+            // A length field is used only with exactly 8 digits. Otherwise its text is cleared,
+            // lenghtBytes keeps its earlier value, and lenghtLength is still added to later start
+            // offsets.
             if (lenghtLength == 8)
             {
                 String2Hex(Encoding.ASCII.GetString(lenght).TrimEnd('\0'), packHead.lenghtBytes);
@@ -315,7 +316,7 @@ namespace VB_FIFO
             }
             else
             {
-                Array.Clear(lenght, 0, 8);
+                Array.Clear(packHead.lenght, 0, lenght.Length);
             }
 
             //crc
@@ -348,7 +349,7 @@ namespace VB_FIFO
             }
             else
             {
-                Array.Clear(crc, 0, 4);
+                Array.Clear(packHead.crc, 0, crc.Length);
             }
 
             //chip

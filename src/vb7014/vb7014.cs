@@ -324,8 +324,9 @@ namespace vb7014
 
                             _atFlag = AtUartState.UartFindLen;
 
-                            // 长度校验（逻辑保留）
-                            if (_dataLength > 2048)
+                            // The 6 header bytes, the data and the checksum byte must fit the
+                            // 2048-byte buffer, so the data is at most 2041 bytes.
+                            if (_dataLength > 2048 - 7)
                             {
                                 _cmdLen = 0;
                                 Array.Clear(_cmdStr, 0, _cmdStr.Length);
