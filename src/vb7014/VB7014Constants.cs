@@ -1,5 +1,3 @@
-using ringbuff; // 确保引用了ringbuff命名空间
-
 namespace vb7014
 {
     /// <summary>
