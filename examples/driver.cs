@@ -9,7 +9,7 @@ using serialutils;
 using VB_FIFO;
 using vb7014;
 
-var ringBuff = new RingBuff(2048);
+var ringBuff = new RingBuff(VB7014Constants.AT_CMD_RINGBUFF_SIZE);
 var uart = new SerialUtils(ringBuff);
 uart.SetBaud(2000000);
 uart.SetPortName(args[0]);

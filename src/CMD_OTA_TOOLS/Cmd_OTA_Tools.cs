@@ -66,7 +66,7 @@ namespace CMD_OTA_TOOLS // 注意命名空间
 
 
 
-                ringBuff = new RingBuff(2048);
+                ringBuff = new RingBuff(VB7014Constants.AT_CMD_RINGBUFF_SIZE);
                 uart = new SerialUtils(ringBuff);
                 headFifo = new Vb6824Fifo(true);
 

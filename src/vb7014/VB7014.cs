@@ -25,7 +25,7 @@ namespace vb7014
         private ushort _dataLength = 0;
         private ushort _atCmd = 0;
         public AtUartState _atFlag = AtUartState.UartNoFindHeader;
-        private byte[] _cmdStr = new byte[2048];
+        private byte[] _cmdStr = new byte[VB7014Constants.AIIO_AT_CMD_MAX_LEN];
         public int _cmdLen = 0;
         private bool _isRunning = true;
         public int ota_read_lenght; // OTA已读取地址
@@ -87,12 +87,12 @@ namespace vb7014
         public void SendDataTo7014(ushort cmd, int len, byte[] data)
         {
             // 预分配足够空间（固定头2字节 + 长度2字节 + 命令2字节 + 数据len + 校验1字节）
-            byte[] bufSend = new byte[2048];
+            byte[] bufSend = new byte[VB7014Constants.AIIO_AT_CMD_MAX_LEN];
 
             int index = 0;
             // 写入固定头 0x55AA
-            bufSend[index++] = 0x55;
-            bufSend[index++] = 0xAA;
+            bufSend[index++] = VB7014Constants.Header1;
+            bufSend[index++] = VB7014Constants.Header2;
             // 写入数据长度
             bufSend[index++] = (byte)((len >> 8) & 0xFF);
             bufSend[index++] = (byte)(len & 0xFF);
@@ -127,12 +127,12 @@ namespace vb7014
         public void SendDataTo7014Ota(ushort cmd, int len, byte[] data)
         {
             // 预分配足够空间（固定头2字节 + 长度2字节 + 命令2字节 + 数据len + 校验1字节）
-            byte[] bufSend = new byte[2048];
+            byte[] bufSend = new byte[VB7014Constants.AIIO_AT_CMD_MAX_LEN];
 
             int index = 0;
             // 写入固定头 0x55AA
-            bufSend[index++] = 0x55;
-            bufSend[index++] = 0xAA;
+            bufSend[index++] = VB7014Constants.Header1;
+            bufSend[index++] = VB7014Constants.Header2;
             // 写入数据长度
             bufSend[index++] = (byte)((len >> 8) & 0xFF);
             bufSend[index++] = (byte)(len & 0xFF);
@@ -166,7 +166,7 @@ namespace vb7014
         /// </summary>
         public void RecordStop()
         {
-            SendDataTo7014(0x0201, 0, null);
+            SendDataTo7014(VB7014Constants.Recordstop, 0, null);
         }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace vb7014
         /// <param name="volume"></param>
         public void SetVolume(byte volume)
         {
-            SendDataTo7014(0x0203, 1, new byte[] { volume });
+            SendDataTo7014(VB7014Constants.VolumeSet, 1, new byte[] { volume });
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace vb7014
         /// <param name="len"></param>
         public void PlayAudio(byte[] data, int len)
         {
-            SendDataTo7014(0x2081, len, data);
+            SendDataTo7014(VB7014Constants.AudioPlay, len, data);
         }
 
         /// <summary>
@@ -193,7 +193,7 @@ namespace vb7014
         /// </summary>
         public void EnterOtaMode()
         {
-            SendDataTo7014(0x0205, 1, new byte[] { 1 });
+            SendDataTo7014(VB7014Constants.OTA_Mode, 1, new byte[] { 1 });
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace vb7014
         /// </summary>
         public void RstModule()
         {
-            SendDataTo7014(0x0205, 1, new byte[] { 0 });
+            SendDataTo7014(VB7014Constants.OTA_Mode, 1, new byte[] { 0 });
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace vb7014
         /// </summary>
         public void ReadVersion()
         {
-            SendDataTo7014(0x0207, 0, null);
+            SendDataTo7014(VB7014Constants.version_cmd, 0, null);
         }
 
         /// <summary>
@@ -217,14 +217,14 @@ namespace vb7014
         /// </summary>
         public void EnterFactoryMode()
         {
-            SendDataTo7014(0x0208, 1, new byte[] { 1 });
+            SendDataTo7014(VB7014Constants.factory_test, 1, new byte[] { 1 });
         }
         /// <summary>
         /// 退出工厂模式
         /// </summary>
         public void ExitFactoryMode()
         {
-            SendDataTo7014(0x0208, 1, new byte[] { 0 });
+            SendDataTo7014(VB7014Constants.factory_test, 1, new byte[] { 0 });
         }
 
         /// <summary>
@@ -233,7 +233,7 @@ namespace vb7014
         /// <param name="wakeupTime"></param>
         public void WakeUp(byte wakeupTime)
         {
-            SendDataTo7014(0x02FE, 1, new byte[] { wakeupTime });
+            SendDataTo7014(VB7014Constants.wake_up, 1, new byte[] { wakeupTime });
         }
 
 
@@ -276,7 +276,7 @@ namespace vb7014
                                 {
                                     for (int offset = 0; offset < _cmdLen - 1; offset++)
                                     {
-                                        if (_cmdStr[offset] == 0x55 && _cmdStr[offset + 1] == 0xAA)
+                                        if (_cmdStr[offset] == VB7014Constants.Header1 && _cmdStr[offset + 1] == VB7014Constants.Header2)
                                         {
                                             _atFlag = AtUartState.UartFindHeader;
 
@@ -285,8 +285,8 @@ namespace vb7014
                                             // checksum and data offset of 6.
                                             Array.Clear(_cmdStr, 0, _cmdStr.Length);
 
-                                            _cmdStr[0] = 0x55;
-                                            _cmdStr[1] = 0xAA;
+                                            _cmdStr[0] = VB7014Constants.Header1;
+                                            _cmdStr[1] = VB7014Constants.Header2;
                                             _cmdLen = 2;
                                             break;
                                         }
@@ -294,7 +294,7 @@ namespace vb7014
                                 }
                                 // Drops the unsynced bytes before _cmdLen can index past the
                                 // 2048-byte buffer.
-                                if (_cmdLen >= 2048)
+                                if (_cmdLen >= VB7014Constants.AIIO_AT_CMD_MAX_LEN)
                                 {
                                     _cmdLen = 0;
                                     Array.Clear(_cmdStr, 0, _cmdStr.Length);
@@ -326,7 +326,7 @@ namespace vb7014
 
                             // The 6 header bytes, the data and the checksum byte must fit the
                             // 2048-byte buffer, so the data is at most 2041 bytes.
-                            if (_dataLength > 2048 - 7)
+                            if (_dataLength > VB7014Constants.AIIO_AT_CMD_MAX_LEN - 7)
                             {
                                 _cmdLen = 0;
                                 Array.Clear(_cmdStr, 0, _cmdStr.Length);
@@ -437,7 +437,7 @@ namespace vb7014
             }
             Console.WriteLine("\r\n");
             // 发送
-            SendDataTo7014Ota(0x0218, dataLength, bufSend);
+            SendDataTo7014Ota(VB7014Constants.send_ota_len, dataLength, bufSend);
         }
 
         /// <summary>
@@ -451,7 +451,7 @@ namespace vb7014
 
             int dataLength = 0;
             int readAddr = 0;
-            byte[] bufSend = new byte[2048];
+            byte[] bufSend = new byte[VB7014Constants.AIIO_AT_CMD_MAX_LEN];
             Array.Copy(addr, 0, bufSend, 0, 4);
             Array.Copy(len, 0, bufSend, 4, 4);
             // The module sends address and length little-endian, while the frame's own length
@@ -475,7 +475,7 @@ namespace vb7014
             Array.Copy(readBuffer, 0, bufSend, 8, Math.Min(readBuffer.Length, dataLength));
 
             // The sent length counts the 8 address/length bytes plus the data.
-            SendDataTo7014Ota(0x0219, 8+dataLength, bufSend);
+            SendDataTo7014Ota(VB7014Constants.send_ota_data, 8+dataLength, bufSend);
         }
 
 
@@ -490,19 +490,19 @@ namespace vb7014
         {
             switch (cmd)
             {
-                case 0x0107:
+                case VB7014Constants.version_ack:
                     ParseVersionAck(data, len); // 解析版本
                     break;
                 // Acknowledgement of entering OTA mode; the module is answered with the firmware
                 // length and CRC first.
-                case 0x0105:
+                case VB7014Constants.OTA_Mode_Ack:
                     OtaRunning = true;
                     OtaAcked = true;
                     otaSuccess = false;
                     Console.WriteLine("OTA模式确认，开始升级");
                     SendVb7014CrcLength();
                     break;
-                case 0x011A:
+                case VB7014Constants.read_ota_data:
                     if (len < 8)
                     {
                         Console.WriteLine("OTA数据请求长度错误");
@@ -514,7 +514,7 @@ namespace vb7014
                     SendVb7014OtaData(addr, len1);
                    
                     break;
-                case 0x011B:
+                case VB7014Constants.uart_ota_result:
                     if (len < 1)
                     {
                         Console.WriteLine("OTA结果长度错误");
