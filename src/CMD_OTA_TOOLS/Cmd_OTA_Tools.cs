@@ -85,10 +85,8 @@ namespace CMD_OTA_TOOLS // 注意命名空间
                     Console.WriteLine("未见OTA打包头");
                     // Length and CRC are produced as text and converted to bytes through
                     // String2Hex into the same fields a package header would fill.
-                    byte[] length = System.Text.Encoding.UTF8.GetBytes((headFifo.GetFileLenght(firmwareFilePath)).ToString());
-                    headFifo.String2Hex(System.Text.Encoding.ASCII.GetString(length).TrimEnd('\0'), headFifo.lenghtBytes);
-                    byte[] crc = System.Text.Encoding.UTF8.GetBytes(headFifo.GetFileCRC16CCITT(firmwareFilePath));
-                    headFifo.String2Hex(System.Text.Encoding.ASCII.GetString(crc).TrimEnd('\0'), headFifo.crcBytes);
+                    headFifo.String2Hex(headFifo.GetFileLenght(firmwareFilePath), headFifo.lenghtBytes);
+                    headFifo.String2Hex(headFifo.GetFileCRC16CCITT(firmwareFilePath), headFifo.crcBytes);
                 }
 
 
@@ -110,7 +108,7 @@ namespace CMD_OTA_TOOLS // 注意命名空间
                 string err = uart.OpenSerial();
                 if (err.Length != 0)
                 {
-                    Console.WriteLine("打开串口失败", "错误提示");
+                    Console.WriteLine("打开串口失败");
                     return;
                 }
 

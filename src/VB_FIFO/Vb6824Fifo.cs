@@ -3,7 +3,6 @@ using System.Text;
 using System.IO;
 using System.Security.Cryptography;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace VB_FIFO
 {
@@ -134,7 +133,7 @@ namespace VB_FIFO
             if (resource == null || resourceLen <= 0)
                 return 0;
 
-            uint index = 0;
+            int index = 0;
             int i = 0;
             int j = 0;
 
@@ -147,7 +146,7 @@ namespace VB_FIFO
                 if (i > packHead.manufacturer.Length - 1)
                 {
                     packHead.Clear();
-                    Console.WriteLine($"[{"ParsePackHead"}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
+                    Console.WriteLine($"[{nameof(ParsePackHead)}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
                     return 0;
                 }
                 if (resource[i] != 0x20)
@@ -164,7 +163,7 @@ namespace VB_FIFO
             // slot with no following space makes this write go out of range.
             packHead.manufacturer[j] = 0;
             int manufacturerLength = GetByteLength(packHead.manufacturer);
-            index += (uint)(manufacturerLength + 1);
+            index += manufacturerLength + 1;
 
             //class_name
             j = 0;
@@ -176,7 +175,7 @@ namespace VB_FIFO
                 if (j > packHead.class_name.Length - 1)
                 {
                     packHead.Clear();
-                    Console.WriteLine($"[{"ParsePackHead"}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
+                    Console.WriteLine($"[{nameof(ParsePackHead)}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
                     return 0;
                 }
                 if (resource[i] != 0x20)
@@ -191,7 +190,7 @@ namespace VB_FIFO
             }
             packHead.class_name[j] = 0;
             int class_nameLength = GetByteLength(packHead.class_name);
-            index += (uint)(class_nameLength + 1);
+            index += class_nameLength + 1;
 
             //productName
             j = 0;
@@ -201,7 +200,7 @@ namespace VB_FIFO
                 if (j > packHead.productName.Length - 1)
                 {
                     packHead.Clear();
-                    Console.WriteLine($"[{"ParsePackHead"}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
+                    Console.WriteLine($"[{nameof(ParsePackHead)}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
                     return 0;
                 }
                 if (resource[i] != 0x20)
@@ -216,7 +215,7 @@ namespace VB_FIFO
             }
             packHead.productName[j] = 0;
             int productNameLength = GetByteLength(packHead.productName);
-            index += (uint)(productNameLength + 1);
+            index += productNameLength + 1;
 
             //version
             j = 0;
@@ -226,7 +225,7 @@ namespace VB_FIFO
                 if (j > packHead.version.Length - 1)
                 {
                     packHead.Clear();
-                    Console.WriteLine($"[{"ParsePackHead"}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
+                    Console.WriteLine($"[{nameof(ParsePackHead)}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
                     return 0;
                 }
                 if (resource[i] != 0x20)
@@ -242,7 +241,7 @@ namespace VB_FIFO
                     if (!str.Contains("."))
                     {
                         packHead.Clear();
-                        Console.WriteLine($"[{"ParsePackHead"}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
+                        Console.WriteLine($"[{nameof(ParsePackHead)}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
                         return 0;
                     }
                     break;
@@ -250,11 +249,10 @@ namespace VB_FIFO
             }
             packHead.version[j] = 0;
             int versionLength = GetByteLength(packHead.version);
-            index += (uint)(versionLength + 1);
+            index += versionLength + 1;
 
             //MD5
             byte[] MD5 = new byte[33];
-            Array.Clear(MD5, 0, MD5.Length);
             j = 0;
             int start4 = manufacturerLength + class_nameLength + productNameLength + versionLength + 4;
             for (i = start4; i < resourceLen; i++)
@@ -262,7 +260,7 @@ namespace VB_FIFO
                 if (j > packHead.MD5.Length - 1)
                 {
                     packHead.Clear();
-                    Console.WriteLine($"[{"ParsePackHead"}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
+                    Console.WriteLine($"[{nameof(ParsePackHead)}][{MethodBase.GetCurrentMethod().GetMethodBody().MaxStackSize}]fs head info error");
                     return 0;
                 }
                 if (resource[i] != 0x20)
@@ -279,11 +277,10 @@ namespace VB_FIFO
             int MD5Length = GetByteLength(MD5);
             Array.Copy(MD5, packHead.MD5, MD5.Length);
             String2Hex(Encoding.ASCII.GetString(MD5).TrimEnd('\0'), packHead.MD5Bytes);
-            index += (uint)(MD5Length + 1);
+            index += MD5Length + 1;
 
             //lenght
             byte[] lenght = new byte[9];
-            Array.Clear(lenght, 0, lenght.Length);
             j = 0;
             int start5 = manufacturerLength + class_nameLength + productNameLength + versionLength + MD5Length + 5;
             for (i = start5; i < resourceLen; i++)
@@ -312,7 +309,7 @@ namespace VB_FIFO
             if (lenghtLength == 8)
             {
                 String2Hex(Encoding.ASCII.GetString(lenght).TrimEnd('\0'), packHead.lenghtBytes);
-                index += (uint)(lenghtLength + 1);
+                index += lenghtLength + 1;
             }
             else
             {
@@ -321,7 +318,6 @@ namespace VB_FIFO
 
             //crc
             byte[] crc = new byte[5];
-            Array.Clear(crc, 0, crc.Length);
             j = 0;
             int start6 = manufacturerLength + class_nameLength + productNameLength + versionLength + MD5Length + lenghtLength + 6;
             for (i = start6; i < resourceLen; i++)
@@ -345,7 +341,7 @@ namespace VB_FIFO
             if (crcLength == 4)
             {
                 String2Hex(Encoding.ASCII.GetString(crc).TrimEnd('\0'), packHead.crcBytes);
-                index += (uint)(crcLength + 1);
+                index += crcLength + 1;
             }
             else
             {
@@ -354,7 +350,6 @@ namespace VB_FIFO
 
             //chip
             byte[] chip = new byte[7];
-            Array.Clear(chip, 0, chip.Length);
             j = 0;
             int start7 = manufacturerLength + class_nameLength + productNameLength + versionLength + MD5Length + lenghtLength + crcLength + 7;
             for (i = start7; i < resourceLen; i++)
@@ -379,7 +374,7 @@ namespace VB_FIFO
             if (chipLength == 6)
             {
                 Array.Copy(chip, packHead.chip, 6);
-                index += (uint)(chipLength + 1);
+                index += chipLength + 1;
             }
             else
             {
@@ -423,7 +418,7 @@ namespace VB_FIFO
             Console.WriteLine("*************************************************************");
             // index only counts the length, CRC and chip fields when they were accepted, so it can
             // be smaller than the offset the scanning reached.
-            return (int)index;
+            return index;
         }
 
         /// <summary>
@@ -597,9 +592,6 @@ namespace VB_FIFO
                     {
                         currentCrc <<= 1;
                     }
-                    // The ushort cast above already truncates to 16 bits, so this mask has no
-                    // effect.
-                    currentCrc &= 0xFFFF; // 保持16位
                 }
             }
 
@@ -624,7 +616,7 @@ namespace VB_FIFO
                 Console.WriteLine($"文件: {filePath}");
                 Console.WriteLine($"CRC16 CCITT: 0x{hexCrc}");
 
-                crc_str = hexCrc.ToString();
+                crc_str = hexCrc;
             }
 
             catch (FileNotFoundException ex)

@@ -1,5 +1,4 @@
 using System;
-using System.IO.Ports;
 using System.Threading.Tasks;
 using System.Text;
 using serialutils;
@@ -309,7 +308,7 @@ namespace vb7014
                             // 还是判断数据长度（逻辑保留）
                             if (ota_ringBuff.GetSize() < 2)
                             {
-                                break; ;
+                                break;
                             }
                             if (ota_ringBuff.PopData(lenBuf, 2) == 0)
                             {
@@ -547,8 +546,7 @@ namespace vb7014
             ResetVB7014Fifo();
 
             // 解析字段（格式为：唤醒词 厂商 类名 产品名 语言 版本 芯片）
-            int dataStartIndex = 0;
-            int currentIndex = dataStartIndex;
+            int currentIndex = 0;
             // 1. 读取唤醒词（直到空格）
             int wakeWordIndex = 0;
             while (currentIndex < len && data[currentIndex] != ' ' && wakeWordIndex < 20)
