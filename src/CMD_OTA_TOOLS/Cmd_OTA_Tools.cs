@@ -7,7 +7,7 @@ using ringbuff;
 using VB_FIFO;
 using vb7014;
 
-namespace CMD_OTA_TOOLS // 注意命名空间
+namespace CMD_OTA_TOOLS
 {
     /// <summary>
     /// Command-line entry: args[0] is the serial port name and args[1] the firmware file path; with

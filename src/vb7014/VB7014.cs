@@ -305,7 +305,7 @@ namespace vb7014
                     case AtUartState.UartFindHeader:
                         {
                             byte[] lenBuf = new byte[2];
-                            // 还是判断数据长度（逻辑保留）
+                            // 判断数据长度
                             if (ota_ringBuff.GetSize() < 2)
                             {
                                 break;
@@ -349,13 +349,13 @@ namespace vb7014
                                 break;
                             }
 
-                            // 拷贝命令数据到缓冲区（保留）
+                            // 拷贝命令数据到缓冲区
                             Array.Copy(cmdBuf, 0, _cmdStr, _cmdLen, 2);
 
-                            // 计算命令值（从字节数组的前两字节转换为ushort，保留）
+                            // 计算命令值（从字节数组的前两字节转换为ushort）
                             _atCmd = (ushort)((cmdBuf[0] << 8) | cmdBuf[1]);
 
-                            // 更新命令缓冲区的长度（跳过固定头后，需要加上命令和数据的长度，保留）
+                            // 更新命令缓冲区的长度（加上命令的2字节）
                             _cmdLen += 2;
 
                             _atFlag = AtUartState.UartFindCmd;
