@@ -484,8 +484,8 @@ namespace VB_FIFO
                 extension = Path.GetExtension(filePath);
                 // Hashing needs only read access, so a read-only file can be hashed too.
                 FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
-                MD5CryptoServiceProvider my = new MD5CryptoServiceProvider(); //实例MD5CryptoServiceProvider类 
-                byte[] result = my.ComputeHash(fs); //定义一个byte类型的变量result，并调用ComputeHash方法将FileStream对象转成哈希算法对应的Byte数组
+                MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider(); //实例MD5CryptoServiceProvider类 
+                byte[] result = md5.ComputeHash(fs); //定义一个byte类型的变量result，并调用ComputeHash方法将FileStream对象转成哈希算法对应的Byte数组
                 fs.Close();
                 StringBuilder stringBuilder = new StringBuilder();
                 for (int i = 0; i < result.Length; i++)

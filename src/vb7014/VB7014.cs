@@ -509,8 +509,8 @@ namespace vb7014
                     }
                     // First 4 bytes are the address, next 4 the length, both little-endian.
                     byte[] addr = data.Take(4).ToArray();
-                    byte[] len1= data.Skip(4).Take(4).ToArray();
-                    SendVb7014OtaData(addr, len1);
+                    byte[] readLen = data.Skip(4).Take(4).ToArray();
+                    SendVb7014OtaData(addr, readLen);
                    
                     break;
                 case VB7014Constants.uart_ota_result:
