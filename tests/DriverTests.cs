@@ -36,7 +36,7 @@ public class DriverTests
     public void ReadVersionFillsTheVersionFields()
     {
         using var module = new ModuleStandIn("hello ACME speaker box zh 1.2.3 VB7014");
-        var vb = Open(module, new RingBuff(2048), out var uart);
+        var vb = Open(module, new RingBuff(VB7014Constants.AT_CMD_RINGBUFF_SIZE), out var uart);
         vb.ReadVersion();
         WaitFor(() => Text(vb.VB7014Fifo.Chip) != "");
         var fifo = vb.VB7014Fifo;
@@ -49,7 +49,7 @@ public class DriverTests
     public void ControlCommandsReachTheModuleAndStopEndsTheReceiveTask()
     {
         using var module = new ModuleStandIn("");
-        var ringBuff = new RingBuff(2048);
+        var ringBuff = new RingBuff(VB7014Constants.AT_CMD_RINGBUFF_SIZE);
         var vb = Open(module, ringBuff, out var uart);
         vb.RecordStop();
         vb.SetVolume(200);
@@ -73,7 +73,7 @@ public class DriverTests
     [Fact]
     public void ParserSkipsBytesBeforeTheHeaderAndDropsFramesTooLongOrWithAWrongChecksum()
     {
-        var ringBuff = new RingBuff(2048);
+        var ringBuff = new RingBuff(VB7014Constants.AT_CMD_RINGBUFF_SIZE);
         var vb = new VB7014(new SerialUtils(ringBuff), ringBuff, new Vb6824Fifo(true));
         // A length of 2042 with its header and checksum does not fit the 2048-byte frame buffer.
         ringBuff.PushData(new byte[] { 0x55, 0xAA, 0x07, 0xFA, 0x01, 0x07 }, 6);
